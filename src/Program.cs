@@ -86,7 +86,7 @@ namespace TeltaLio.Alvirex.CheckLicense
             BinaryReader br = new BinaryReader(ms1);
             ulong token = br.ReadUInt64();
             ms1.Close();
-            return token.ToString("X02");
+            return token.ToString("X16");
         }
 
         private static bool DeserializeXML(string filename)
@@ -115,7 +115,7 @@ namespace TeltaLio.Alvirex.CheckLicense
                 RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
                 // The key comes from the file's own KeyInfo, so the token comparison below is what
                 // ties it to this program's signing key.
-                rsa.FromXmlString(signedXml.KeyInfo.GetXml().InnerXml);
+                rsa.FromXmlString(signedXml.KeyInfo.GetXml().GetElementsByTagName("RSAKeyValue", SignedXml.XmlDsigNamespaceUrl)[0].OuterXml);
 
 
                 var pk = GetPublicKeyToken(rsa.ExportParameters(false));
