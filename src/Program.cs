@@ -102,7 +102,7 @@ namespace TeltaLio.Alvirex.CheckLicense
                 SignedXml signedXml = new SignedXml(doc);
                 // The indexer returns null when no Signature element exists; LoadXml then throws
                 // and the check returns false.
-                XmlNode node = doc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#")[0];
+                XmlNode node = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
                 try
                 {
                     signedXml.LoadXml((XmlElement)node);
