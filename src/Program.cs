@@ -17,8 +17,7 @@ namespace TeltaLio.Alvirex.CheckLicense
            
             if (args != null && args.Length > 0)
             {
-                var result = GetLicense(args[0]);
-                if (result)
+                if (GetLicense(args[0]))
                 {
                     // Exit code 1 means a valid license; every other outcome, including a missing
                     // argument, returns 0.
@@ -58,13 +57,12 @@ namespace TeltaLio.Alvirex.CheckLicense
             // 1024 bits below.
             bw.Write((uint)0x00002400);
             bw.Write((uint)0x00008004);
-            bw.Write((int)(rsaParameters.Modulus.Length + 20));
+            bw.Write(rsaParameters.Modulus.Length + 20);
             bw.Write((byte)0x06);
             bw.Write((byte)0x02);
             bw.Write((ushort)0x0000);
             bw.Write((uint)0x00002400);
-            string rsa1 = "RSA1";
-            bw.Write(rsa1.ToCharArray());
+            bw.Write("RSA1".ToCharArray());
             bw.Write((uint)(rsaParameters.Modulus.Length * 8));
             byte[] exp = (byte[])rsaParameters.Exponent.Clone();
             // The blob holds the exponent and modulus little-endian. An exponent longer than 4
